@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 
 namespace KePubReaderControl
@@ -56,5 +57,18 @@ namespace KePubReaderControl
 
         [Description("ReadingUnit.PARAGRAPH")]
         PARAGRAPH
+    }
+
+    public static class EnumDescriptionExtensions
+    {
+        /// <summary>
+        /// Gives the [Description] text of an enum value, or its name where it has none.
+        /// </summary>
+        public static string GetDescription(this Enum value)
+        {
+            var field = value.GetType().GetField(value.ToString());
+            var attribute = (DescriptionAttribute)Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));
+            return attribute?.Description ?? value.ToString();
+        }
     }
 }
