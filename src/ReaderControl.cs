@@ -862,7 +862,7 @@ namespace KePubReaderControl
                         else
                         {
                             _readingLastTextOnPage = false;
-                            fireReadingStoppedEvent = true;
+                            this.InvokeOnUiThreadIfRequired(() => OnReadingStopped(EventArgs.Empty));
                         }
                     });
                 }
