@@ -60,11 +60,15 @@ namespace CefSharp.WinForms
 
         Task<JavascriptResponse> IFrame.EvaluateScriptAsync(string script)
         {
+            JavascriptResponse response;
             lock (EvaluatedScripts)
             {
                 EvaluatedScripts.Add(script);
-                return Task.FromResult(_page.Evaluate(script));
+                response = _page.Evaluate(script);
             }
+            // The script runs at once, in order; its answer comes back a moment later on another
+            // thread, as from Chromium's renderer process.
+            return Task.Delay(10).ContinueWith(delay => response);
         }
 
         protected override void OnHandleCreated(EventArgs e)
