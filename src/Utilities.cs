@@ -144,7 +144,7 @@ namespace KePubReaderControl
 
             // Fails for negative values or values above 0xFFFFFF, where a byte falls outside
             // 0..255.
-            if ((blue * 256 * 256 + green * 256 + red) != colorValue)
+            if (blue < 0 || blue > 255 || green < 0 || green > 255 || red < 0 || red > 255)
                 throw new ArgumentException("The provided value translated to RGB does not pass the value check.");
 
             return $"{red:X2}{green:X2}{blue:X2}";
