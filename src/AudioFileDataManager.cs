@@ -13,7 +13,7 @@ namespace KePubReaderControl
         public AudioFileDataManager(string json)
         {
             // Empty JSON deserializes to null, which gives an empty list.
-            _chapters = JsonConvert.DeserializeObject<List<ChapterData>>(json ?? string.Empty) ?? new List<ChapterData>();
+            _chapters = JsonConvert.DeserializeObject<List<ChapterData>>(json) ?? new List<ChapterData>();
         }
 
         public List<ChapterData> GetChapterData()

@@ -37,7 +37,6 @@ namespace CefSharp
 
     public class StatusMessageEventArgs : EventArgs
     {
-        public string Value { get; set; }
     }
 
     public class TitleChangedEventArgs : EventArgs
