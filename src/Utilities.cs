@@ -28,9 +28,7 @@ namespace KePubReaderControl
             for (; i < length; i++)
             {
                 char ch = inStr[i];
-                // A newline is not skipped here, so it counts as a word character in the forward
-                // scan.
-                if (ch != ' ' && ch != '　' && ch != '\t' && ch != '\r' && ch != '\f')
+                if (ch != ' ' && ch != '　' && ch != '\t' && ch != '\n' && ch != '\r' && ch != '\f')
                     break;
             }
 
@@ -44,7 +42,7 @@ namespace KePubReaderControl
                     for (; i >= 0; i--)
                     {
                         char ch = inStr[i];
-                        if (ch != ' ' && ch != '　' && ch != '\t' && ch != '\r' && ch != '\f')
+                        if (ch != ' ' && ch != '　' && ch != '\t' && ch != '\n' && ch != '\r' && ch != '\f')
                             break;
                     }
                 }

@@ -9,6 +9,8 @@ namespace KePubReaderControl.Tests
         [InlineData("ab cd", 1, 0)]   // inside a word: that word's start
         [InlineData("ab cd", 2, 3)]   // on a separator: the next word's start
         [InlineData("ab  ", 3, 0)]    // only separators follow: the word before
+        [InlineData("ab\n\ncd", 2, 4)] // newlines are separators too
+        [InlineData("ab\n", 2, 0)]
         [InlineData("   ", 1, -1)]    // separators only: no word
         [InlineData("ab cd", 99, 3)]  // past the end: the last character's word
         [InlineData("ab cd", -5, 0)]  // before the start: the first word
