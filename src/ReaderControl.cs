@@ -471,7 +471,7 @@ namespace KePubReaderControl
                         // Marks are numbered from 1 in document order, so the first bookmark gets
                         // 1, the second 2, and so on. MathBookmarkEvent looks them up by these
                         // numbers.
-                        var mark = _mathBookmarkMap.Count() + 1;
+                        var mark = _mathBookmarkMap.Count + 1;
                         _mathBookmarkMap.Add(mark, bookmark);
 
                         //now set the mark number inside of the xml
@@ -546,7 +546,7 @@ namespace KePubReaderControl
 
         public async void LoadBook(string sourceFilePath)
         {
-            Trace.TraceInformation($"ReaderControl LoadBook Entry");
+            Trace.TraceInformation("ReaderControl LoadBook Entry");
             // The return value is ignored here. When there is no voice, nothing is stopped.
             StopTtsReadingInProgress();
             _readingStoppedManually = false;
@@ -652,7 +652,7 @@ namespace KePubReaderControl
                 // Math words are taken from the inner text in step with the bookmark numbers, so a
                 // mark with no map entry does not advance the word index.
                 Utilities.GetNextWord(_mathText, _nextWordIndex, out var wordStart, out var wordEnd, out _nextWordIndex);
-                SendDiagnosticMessage($"MATH-Bookmark {string.Empty} Mrk: {markPosition}{Environment.NewLine}StartIdx: {wordStart} EndIdx: {wordEnd}  NextWrdIdx: {_nextWordIndex}");
+                SendDiagnosticMessage($"MATH-Bookmark  Mrk: {markPosition}{Environment.NewLine}StartIdx: {wordStart} EndIdx: {wordEnd}  NextWrdIdx: {_nextWordIndex}");
 
                 GenerateMagnifierWordEvent(_mathText, wordStart, wordEnd);
             }
@@ -954,7 +954,7 @@ namespace KePubReaderControl
                         return;
 
                     case MessageType.StringToRead:
-                        var readMsg = (string)jsMsg.Message;
+                        var readMsg = jsMsg.Message;
                         SendDiagnosticMessage("jsMsg: String To Read Message -'{0}'", readMsg);
                         ProcessStringToReadMessage(readMsg);
                         return;
