@@ -302,8 +302,7 @@ namespace KePubReaderControl
             {
                 return;
             }
-            var s = String.Format(fmt, args);
-            SendDiagnosticMessage(s);
+            SendDiagnosticMessage(String.Format(fmt, args));
         }
 
         private void GenerateMagnifierWordEvent(string textToRead, int wordStartIndex, int wordEndIndex)
@@ -339,32 +338,31 @@ namespace KePubReaderControl
             return true;
         }
 
-        private Task<JavascriptResponse> EvaluateJavascriptFunction(string f)
+        private Task<JavascriptResponse> EvaluateJavascriptFunction(string function)
         {
             if (_browserIsReady == false)
             {
                 throw new InvalidOperationException("The CEF browser has not been initialized prior to requesting a function evaluation.");
             }
 
-            if (string.IsNullOrEmpty(f))
+            if (string.IsNullOrEmpty(function))
             {
                 throw new ArgumentException("An empty function string cannot be evaluated.");
             }
 
             // A trailing semicolon is added only when missing, so callers may pass a script with
             // or without one.
-            if (!f.EndsWith(";"))
+            if (!function.EndsWith(";"))
             {
-                f += ";";
+                function += ";";
             }
 
-            return _browser.GetMainFrame().EvaluateScriptAsync(script: f);
+            return _browser.GetMainFrame().EvaluateScriptAsync(script: function);
         }
 
         private Task<JavascriptResponse> EvaluateJavascriptFunction(string fmt, params object[] args)
         {
-            var func = args.Length == 0 ? fmt : string.Format(fmt, args);
-            return EvaluateJavascriptFunction(func);
+            return EvaluateJavascriptFunction(args.Length == 0 ? fmt : string.Format(fmt, args));
         }
 
         private void HandleReadingStoppedMessage()
@@ -381,18 +379,18 @@ namespace KePubReaderControl
 
             var json = BuildMathPrefJson();
             SendDiagnosticMessage("Set MATH Preferences:{0}{1}", Environment.NewLine, json);
-            var r = await EvaluateJavascriptFunction("setJSONPrefs(\"{0}\");",json);
+            var response = await EvaluateJavascriptFunction("setJSONPrefs(\"{0}\");",json);
 
-            SendDiagnosticMessage("SetMathPreferences-> Msg: {0}, Result: {1}, Success: {2}", r.Message, r.Result, r.Success);
+            SendDiagnosticMessage("SetMathPreferences-> Msg: {0}, Result: {1}, Success: {2}", response.Message, response.Result, response.Success);
         }
 
         private async void SetReadingParameters()
         {
-            var r = await EvaluateJavascriptFunction("setReadingParams('Heather - US English', 2, {0}, {1}, 1);",
+            var response = await EvaluateJavascriptFunction("setReadingParams('Heather - US English', 2, {0}, {1}, 1);",
                                                       _currentReadingUnit.GetDescription(),
                                                       _currentReadingMode.GetDescription());
 
-            SendDiagnosticMessage("SetReadingParameters-> Msg: {0}, Result: {1}, Success: {2}", r.Message, r.Result, r.Success);
+            SendDiagnosticMessage("SetReadingParameters-> Msg: {0}, Result: {1}, Success: {2}", response.Message, response.Result, response.Success);
         }
 
         private async void Read(bool continueReading=false)
@@ -475,10 +473,10 @@ namespace KePubReaderControl
                         _mathBookmarkMap.Add(mark, bookmark);
 
                         //now set the mark number inside of the xml
-                        var nd = bookmarkNode.Attributes.Item(0);
-                        if (nd.Name.Equals(@"mark"))
+                        var attribute = bookmarkNode.Attributes.Item(0);
+                        if (attribute.Name.Equals(@"mark"))
                         {
-                            nd.Value = mark.ToString();
+                            attribute.Value = mark.ToString();
                         }
                     }
 
@@ -681,11 +679,9 @@ namespace KePubReaderControl
 
             // Only the first whitespace-separated word is returned. For "hello world", for
             // example, this gives "hello".
-            if (GetCurrentlySelectedText().Any(char.IsWhiteSpace))
+            if (rVal.Any(char.IsWhiteSpace))
             {
-                var j = rVal.TakeWhile(c => !char.IsWhiteSpace(c));
-                var mark = j.Count();
-                rVal = rVal.Substring(0, mark);
+                rVal = rVal.Substring(0, rVal.TakeWhile(c => !char.IsWhiteSpace(c)).Count());
             }
 
             return rVal;
@@ -896,13 +892,13 @@ namespace KePubReaderControl
         {
             SendDiagnosticMessage("OnIsBrowserInitializedChanged EVENT");
 
-            var b = (ChromiumWebBrowser)sender;
+            var browser = (ChromiumWebBrowser)sender;
             SetupChromeWidgetMessageInterceptor();
 
             // Have to ensure focus is set from the Main UI thread, Invoke onto it.
             this.InvokeOnUiThreadIfRequired(() =>
             {
-                b.Focus();
+                browser.Focus();
             });
         }
 

@@ -136,8 +136,7 @@ namespace KePubReaderControl
         public static string TranslateColorValueToRGB(int colorValue)
         {
             int blue = colorValue / (256 * 256);
-            int temp = colorValue - blue * 256 * 256;
-            int green = temp / 256;
+            int green = (colorValue - blue * 256 * 256) / 256;
             int red = colorValue - blue * 256 * 256 - green * 256;
 
             // Fails for negative values or values above 0xFFFFFF, where a byte falls outside
